@@ -1,0 +1,1 @@
+using System;using System.Collections.Generic;using System.Text;using System.IO;using System.Diagnostics;using System.Reflection;using System.Collections;using System.Linq;using System.Xml.Serialization.Configuration;using System.ComponentModel;namespace ECC{public enum CompareResult:int{Unknown,NoError,Correctable,EccError,BothErrors,Uncorractable}}

@@ -1,0 +1,12 @@
+namespace vc.cppcli.attributes.r
+{
+    using System;
+
+    [AttributeUsage(AttributeTargets.Assembly, AllowMultiple=true)]
+    internal class CppInlineNamespaceAttribute : Attribute
+    {
+        public CppInlineNamespaceAttribute(string A_0)
+        {
+        }
+    }
+}

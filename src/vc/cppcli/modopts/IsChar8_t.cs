@@ -1,0 +1,9 @@
+namespace vc.cppcli.modopts
+{
+    internal class IsChar8_t
+    {
+        public IsChar8_t()
+        {
+        }
+    }
+}
