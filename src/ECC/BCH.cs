@@ -16,18 +16,15 @@ namespace ECC
         {
             if (bch != null)
             {
-                Module1.free(*(void**)((byte*)bch + 20));
-                Module1.free(*(void**)((byte*)bch + 24));
-                Module1.free(*(void**)((byte*)bch + 28));
-                Module1.free(*(void**)((byte*)bch + 32));
-                Module1.free(*(void**)((byte*)bch + 36));
-                Module1.free(*(void**)((byte*)bch + 40));
-                Module1.free(*(void**)((byte*)bch + 44));
-                Module1.free(*(void**)((byte*)bch + 48));
-                Module1.free(*(void**)((byte*)bch + 52));
-
-                for (uint it = 0; it < 4; ++it)
-                    Module1.free(*(void**)((byte*)bch + 56 + it * 4));
+                Module1.free(bch->a_pow_tab);
+                Module1.free(bch->a_log_tab);
+                Module1.free(bch->mod8_tab);
+                Module1.free(bch->ecc_buf);
+                Module1.free(bch->ecc_buf2);
+                Module1.free(bch->syn);
+                Module1.free(bch->elp);
+                Module1.free(bch->elp_prev);
+                Module1.free(bch->elp_tmp);
 
                 Module1.free(bch);
             }
@@ -202,7 +199,7 @@ namespace ECC
 
                 #region Do the actual decoding magic
 
-                nBytes = decode_bch(bch, _data, (uint)len, _ecc, 0, 0, _syndrom);
+                nBytes = decode_bch(bch, _data, (uint)len, _ecc, null, null, _syndrom);
 
                 if (nBytes > 0)
                 {
@@ -296,6 +293,11 @@ namespace ECC
                 free_bch(bch);
                 bch = null;
             }
+        }
+
+        ~BCH()
+        {
+            Dispose(false);
         }
 
         [HandleProcessCorruptedStateExceptions]

@@ -14,12 +14,12 @@ namespace ECC
 
         private static unsafe void free_rs(rs_control* rs)
         {
-            *((int*)((byte*)rs + 44)) = *(int*)((byte*)rs + 44) - 1;
-            if (*((int*)((byte*)rs + 44)) == 0)
+            rs->users = rs->users - 1;
+            if (rs->users == 0)
             {
-                Module1.free(*((void**)((byte*)rs + 8)));
-                Module1.free(*((void**)((byte*)rs + 12)));
-                Module1.free(*((void**)((byte*)rs + 16)));
+                Module1.free(rs->alpha_to);
+                Module1.free(rs->index_of);
+                Module1.free(rs->genpoly);
                 Module1.free(rs);
             }
         }
@@ -28,7 +28,7 @@ namespace ECC
         {
             rs_control* rs;
 
-            rs = init_rs_internal(symsize, gfpoly, 0, fcr, prim, nroots);
+            rs = init_rs_internal(symsize, gfpoly, null, fcr, prim, nroots);
 
             return rs;
         }
@@ -47,12 +47,12 @@ namespace ECC
             ushort msk;
             ushort bb;
 
-            nn = *(int*)((byte*)rs + 4);
-            nroots = *(int*)((byte*)rs + 20);
-            alpha_to = *((ushort**)((byte*)rs + 8));
-            index_of = *((ushort**)((byte*)rs + 12));
-            genpoly = *((ushort**)((byte*)rs + 16));
-            mask = (ushort)*(int*)((byte*)rs + 4);
+            nn = rs->nn;
+            nroots = rs->nroots;
+            alpha_to = rs->alpha_to;
+            index_of = rs->index_of;
+            genpoly = rs->genpoly;
+            mask = (ushort)rs->nn;
             pad = nn - nroots - len;
 
             if (pad < 0 || pad >= nn)
@@ -85,12 +85,12 @@ namespace ECC
             ushort msk;
             ushort bb;
 
-            nn = *(int*)((byte*)rs + 4);
-            nroots = *(int*)((byte*)rs + 20);
-            alpha_to = *((ushort**)((byte*)rs + 8));
-            index_of = *((ushort**)((byte*)rs + 12));
-            genpoly = *((ushort**)((byte*)rs + 16));
-            mask = (ushort)*(int*)((byte*)rs + 4);
+            nn = rs->nn;
+            nroots = rs->nroots;
+            alpha_to = rs->alpha_to;
+            index_of = rs->index_of;
+            genpoly = rs->genpoly;
+            mask = (ushort)rs->nn;
             pad = nn - nroots - len;
 
             if (pad < 0 || pad >= nn)
@@ -129,7 +129,7 @@ namespace ECC
             int[] ecc = null;
 
             _data = (ushort*)Module1.malloc((uint)(len * 2));
-            len2 = *(int*)((byte*)rs + 20) * 2;
+            len2 = rs->nroots * 2;
             _ecc = (ushort*)Module1.malloc((uint)len2);
 
             Module1.memset(_ecc, 0, (uint)len2);
@@ -166,7 +166,7 @@ namespace ECC
             byte[] ecc = null;
 
             _data = (byte*)Module1.malloc((uint)len);
-            nBytes = *(int*)((byte*)rs + 20) * 2;
+            nBytes = rs->nroots * 2;
             _ecc = (byte*)Module1.malloc((uint)nBytes);
             Module1.memset(_ecc, 0, (uint)nBytes);
             ecc = new Byte[nBytes];
@@ -206,19 +206,19 @@ namespace ECC
 
                 if (data == null || len < 0 || len > data.Length)
                     throw new ArgumentOutOfRangeException("len");
-                if (ecc == null || ecc_len < *(int*)((byte*)rs + 20) || ecc_len > ecc.Length)
+                if (ecc == null || ecc_len < rs->nroots || ecc_len > ecc.Length)
                     throw new ArgumentOutOfRangeException("ecc_len");
 
-                int* _syndrom = (int*)Module1.malloc((uint)(*(int*)((byte*)rs + 20) * 4));
+                int* _syndrom = (int*)Module1.malloc((uint)(rs->nroots * 4));
                 ushort* _corrected;
 
-                Module1.memset(_syndrom, 0, (uint)(*(int*)((byte*)rs + 20) * 4));
+                Module1.memset(_syndrom, 0, (uint)(rs->nroots * 4));
 
                 ushort* _ecc;
                 ushort* _data;
 
-                _corrected = (ushort*)Module1.malloc((uint)(*(int*)((byte*)rs + 20) * 2));
-                Module1.memset(_corrected, 0, (uint)(*(int*)((byte*)rs + 20) * 2));
+                _corrected = (ushort*)Module1.malloc((uint)(rs->nroots * 2));
+                Module1.memset(_corrected, 0, (uint)(rs->nroots * 2));
                 _ecc = (ushort*)Module1.malloc((uint)(ecc_len * 2));
                 _data = (ushort*)Module1.malloc((uint)(len * 2));
 
@@ -230,7 +230,7 @@ namespace ECC
 
                 #region Do the actual decoding magic
 
-                nBytes = decode_rs16(rs, _data, _ecc, len, 0, 0, _syndrom, 0, _corrected);
+                nBytes = decode_rs16(rs, _data, _ecc, len, null, 0, _syndrom, 0, _corrected);
 
                 if (nBytes > 0)
                 {
@@ -306,19 +306,19 @@ namespace ECC
 
                 if (data == null || len < 0 || len > data.Length)
                     throw new ArgumentOutOfRangeException("len");
-                if (ecc == null || ecc_len < *(int*)((byte*)rs + 20) * 2 || ecc_len > ecc.Length)
+                if (ecc == null || ecc_len < rs->nroots * 2 || ecc_len > ecc.Length)
                     throw new ArgumentOutOfRangeException("ecc_len");
 
-                int* _syndrom = (int*)Module1.malloc((uint)(*(int*)((byte*)rs + 20) * 4));
+                int* _syndrom = (int*)Module1.malloc((uint)(rs->nroots * 4));
                 ushort* _corrected;
 
-                Module1.memset(_syndrom, 0, (uint)(*(int*)((byte*)rs + 20) * 4));
+                Module1.memset(_syndrom, 0, (uint)(rs->nroots * 4));
 
                 ushort* _ecc;
                 byte* _data;
 
-                _corrected = (ushort*)Module1.malloc((uint)(*(int*)((byte*)rs + 20) * 2));
-                Module1.memset(_corrected, 0, (uint)(*(int*)((byte*)rs + 20) * 2));
+                _corrected = (ushort*)Module1.malloc((uint)(rs->nroots * 2));
+                Module1.memset(_corrected, 0, (uint)(rs->nroots * 2));
                 _ecc = (ushort*)Module1.malloc((uint)ecc_len);
                 _data = (byte*)Module1.malloc((uint)len);
 
@@ -334,7 +334,7 @@ namespace ECC
 
                 #region Do the actual decoding magic
 
-                nBytes = decode_rs8(rs, _data, _ecc, len, 0, 0, _syndrom, 0, _corrected);
+                nBytes = decode_rs8(rs, _data, _ecc, len, null, 0, _syndrom, 0, _corrected);
 
                 if (nBytes > 0)
                 {
@@ -402,6 +402,11 @@ namespace ECC
         #endregion
 
         #region Private dispose and finalize methods
+
+        ~ReedSolomon()
+        {
+            Dispose(false);
+        }
 
         unsafe void priv_Dispose()
         {
