@@ -48,10 +48,16 @@ namespace ECC.Tests
             {
                 CodeCorrection code = bch;
                 byte[] ecc = code.Encode(data);
+                /* the ECC of the first len bytes, with a tail that is not a whole 32-bit word */
+                byte[] head = data.Take(length - 3).ToArray(), headEcc = bch.Encode(data, length - 3);
+                int field = prim_poly == 0 ? (m == 8 ? 0x11d : 0x201b) : prim_poly;
 
                 Assert.Equal(eccBytes, ecc.Length);
                 for (int j = 1; j <= 2 * t; ++j)
-                    Assert.Equal(0, Evaluate(m, prim_poly == 0 ? (m == 8 ? 0x11d : 0x201b) : prim_poly, j, data, ecc));
+                {
+                    Assert.Equal(0, Evaluate(m, field, j, data, ecc));
+                    Assert.Equal(0, Evaluate(m, field, j, head, headEcc));
+                }
                 Assert.Equal(CompareResult.NoError, code.Decode(data, ecc));
 
                 /* t bits in the data, then in the ECC, then on both sides */
@@ -74,8 +80,6 @@ namespace ECC.Tests
                     Assert.Equal(ecc, badEcc);
                 }
 
-                /* the ECC of the first len bytes, with a tail that is not a whole 32-bit word */
-                Assert.Equal(bch.Encode(data.Take(length - 3).ToArray()), bch.Encode(data, length - 3));
             }
         }
 
