@@ -1,6 +1,7 @@
 namespace ECC.Tests
 {
     using System;
+    using System.Collections.Generic;
     using System.Linq;
     using Xunit;
 
@@ -32,6 +33,18 @@ namespace ECC.Tests
                 data[bit / 8] ^= (byte)(0x80 >> (bit % 8));
             else
                 ecc[bit / 8 - data.Length] ^= (byte)(0x80 >> (bit % 8));
+        }
+
+        /* Flips the bits, decodes, and checks the verdict and that data and ECC are restored. */
+        internal static void AssertMends(Func<byte[], byte[], CompareResult> decode, byte[] data, byte[] ecc, IEnumerable<int> bits, CompareResult verdict)
+        {
+            byte[] badData = (byte[])data.Clone(), badEcc = (byte[])ecc.Clone();
+            foreach (int bit in bits)
+                Flip(badData, badEcc, bit);
+
+            Assert.Equal(verdict, decode(badData, badEcc));
+            Assert.Equal(data, badData);
+            Assert.Equal(ecc, badEcc);
         }
 
         [Theory]
@@ -70,16 +83,7 @@ namespace ECC.Tests
                 };
                 CompareResult[] verdicts = { CompareResult.Correctable, CompareResult.EccError, CompareResult.BothErrors };
                 for (int k = 0; k < flips.Length; ++k)
-                {
-                    byte[] badData = (byte[])data.Clone(), badEcc = (byte[])ecc.Clone();
-                    foreach (int bit in flips[k])
-                        Flip(badData, badEcc, bit);
-
-                    Assert.Equal(verdicts[k], code.Decode(badData, badEcc));
-                    Assert.Equal(data, badData);
-                    Assert.Equal(ecc, badEcc);
-                }
-
+                    AssertMends(code.Decode, data, ecc, flips[k], verdicts[k]);
             }
         }
 

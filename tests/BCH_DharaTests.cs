@@ -1,6 +1,7 @@
 namespace ECC.Tests
 {
     using System;
+    using System.Linq;
     using Xunit;
 
     /* One class: Module1.dv is one global, so these tests must not run in parallel. */
@@ -23,14 +24,9 @@ namespace ECC.Tests
                     Assert.Equal(bch.Encode(data), ecc);
                 Assert.Equal(CompareResult.NoError, dhara.Decode(data, ecc));
 
-                byte[] badData = (byte[])data.Clone(), badEcc = (byte[])ecc.Clone();
-                BCHTests.Flip(badData, badEcc, data.Length * 8 + 13 * bits - 1);
-                for (int k = 1; k < bits; ++k)
-                    BCHTests.Flip(badData, badEcc, random.Next(data.Length * 8));
-
-                Assert.Equal(CompareResult.Correctable, dhara.Decode(badData, badEcc));
-                Assert.Equal(data, badData);
-                Assert.Equal(ecc, badEcc);
+                /* the last ECC bit and bits - 1 data bits */
+                int[] flips = new[] { data.Length * 8 + 13 * bits - 1 }.Concat(Enumerable.Range(1, bits - 1).Select(k => random.Next(data.Length * 8))).ToArray();
+                BCHTests.AssertMends(dhara.Decode, data, ecc, flips, CompareResult.Correctable);
             }
         }
 
@@ -42,7 +38,7 @@ namespace ECC.Tests
             BCH_Dhara dhara = new BCH_Dhara(4);
             byte[] ecc = dhara.Encode(data);
             foreach (int bit in new[] { 3, 700, 1500, 3000, 4095 })
-                data[bit / 8] ^= (byte)(1 << (bit % 8));
+                BCHTests.Flip(data, ecc, bit);
 
             Assert.Equal(CompareResult.Uncorractable, dhara.Decode(data, ecc));
             Assert.Throws<Exception>(() => new BCH_Dhara(5));
