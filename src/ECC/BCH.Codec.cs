@@ -33,7 +33,7 @@ namespace ECC
             return x == 1;
         }
 
-        internal static unsafe bch_control* init_bch(int m, int t, uint prim_poly)
+        private static unsafe bch_control* init_bch(int m, int t, uint prim_poly)
         {
             bch_control* bch;
             int i, j, k, w, nwords, deg = 0;
