@@ -4,7 +4,6 @@ namespace ECC.Tests
     using System.Linq;
     using Xunit;
 
-    /* One class: Module1.dv is one global, so these tests must not run in parallel. */
     public class BCH_DharaTests
     {
         [Fact]
@@ -13,10 +12,12 @@ namespace ECC.Tests
             Random random = new Random(13);
             byte[] data = new byte[512];
             random.NextBytes(data);
+            /* all four first: each must keep its own code */
+            BCH_Dhara[] dharas = Enumerable.Range(1, 4).Select(bits => new BCH_Dhara(bits)).ToArray();
 
             for (int bits = 1; bits <= 4; ++bits)
             {
-                BCH_Dhara dhara = new BCH_Dhara(bits);
+                BCH_Dhara dhara = dharas[bits - 1];
                 byte[] ecc = dhara.Encode(data);
 
                 Assert.Equal(new[] { 2, 4, 5, 7 }[bits - 1], ecc.Length);

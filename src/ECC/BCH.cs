@@ -145,16 +145,21 @@ namespace ECC
                 Module1.memset(_ecc, 0, (uint)nBytes);
 
             _buffer = (byte*)Module1.malloc((uint)len);
-            dstPointer = new IntPtr(_buffer);
-            Marshal.Copy(data, 0, dstPointer, len);
+            try
+            {
+                dstPointer = new IntPtr(_buffer);
+                Marshal.Copy(data, 0, dstPointer, len);
 
-            encode_bch(bch, _buffer, (uint)len, _ecc);
+                encode_bch(bch, _buffer, (uint)len, _ecc);
 
-            srcPointer = new IntPtr(_ecc);
-            Marshal.Copy(srcPointer, ecc, 0, nBytes);
-
-            Module1.free(_ecc);
-            Module1.free(_buffer);
+                srcPointer = new IntPtr(_ecc);
+                Marshal.Copy(srcPointer, ecc, 0, nBytes);
+            }
+            finally
+            {
+                Module1.free(_ecc);
+                Module1.free(_buffer);
+            }
 
             retVal = ecc;
             return retVal;

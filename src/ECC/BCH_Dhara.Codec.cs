@@ -3,16 +3,22 @@ namespace ECC
     using System;
     using System.Runtime.InteropServices;
 
-    /* The other half of BCH_Dhara: the encoder of the code in Module1.dv, its check and its repair. */
+    /* The other half of BCH_Dhara: the encoder of the code this instance chose, its check and its repair. */
     public partial class BCH_Dhara
     {
+        #region Private fields
+
+        private bch_def dv;
+
+        #endregion
+
         #region Private methods
 
         /* The remainder of the data bits (the most significant bit of each byte first) times x^degree by the
            generator, stored most significant bit first, zero-padded at the end. */
-        private static unsafe void encode(byte* data, uint len, byte* ecc)
+        private unsafe void encode(byte* data, uint len, byte* ecc)
         {
-            bch_def code = Module1.dv;
+            bch_def code = dv;
             ulong mask = (1UL << code.degree) - 1UL;
             ulong rem = 0UL;
 
@@ -31,27 +37,27 @@ namespace ECC
         }
 
         /* 0 when ecc is the ECC of data, non-zero otherwise. */
-        private static unsafe int verify(byte* data, uint len, byte* ecc)
+        private unsafe int verify(byte* data, uint len, byte* ecc)
         {
             byte* calc = stackalloc byte[8];
             int retVal = 0;
 
             encode(data, len, calc);
-            for (int i = 0; i < Module1.dv.ecc_bytes; ++i)
+            for (int i = 0; i < dv.ecc_bytes; ++i)
                 retVal |= calc[i] ^ ecc[i];
             return retVal;
         }
 
         /* Mends up to t flipped bits in data and ECC through BCH(13, t, 0x201b), the same code with the
            same layout; with more errors both stay as they are. */
-        private static unsafe void repair(byte* data, uint len, byte* ecc)
+        private unsafe void repair(byte* data, uint len, byte* ecc)
         {
             byte[] _data = new byte[len];
-            byte[] _ecc = new byte[Module1.dv.ecc_bytes];
+            byte[] _ecc = new byte[dv.ecc_bytes];
 
             Marshal.Copy(new IntPtr(data), _data, 0, (int)len);
             Marshal.Copy(new IntPtr(ecc), _ecc, 0, _ecc.Length);
-            using (BCH bch = new BCH(13, Module1.dv.degree / 13, 0x201bU))
+            using (BCH bch = new BCH(13, dv.degree / 13, 0x201bU))
             {
                 bch.Decode(_data, _ecc);
             }
@@ -65,16 +71,21 @@ namespace ECC
 
         public unsafe byte[] Encode(byte[] data, int len)
         {
-            byte[] retVal = new byte[Module1.dv.ecc_bytes];
+            byte[] retVal = new byte[dv.ecc_bytes];
             byte* _data = (byte*)Module1.malloc((uint)len);
             byte* _ecc = (byte*)Module1.malloc((uint)retVal.Length);
 
-            Marshal.Copy(data, 0, new IntPtr(_data), len);
-            encode(_data, (uint)len, _ecc);
-            Marshal.Copy(new IntPtr(_ecc), retVal, 0, retVal.Length);
-
-            Module1.free(_ecc);
-            Module1.free(_data);
+            try
+            {
+                Marshal.Copy(data, 0, new IntPtr(_data), len);
+                encode(_data, (uint)len, _ecc);
+                Marshal.Copy(new IntPtr(_ecc), retVal, 0, retVal.Length);
+            }
+            finally
+            {
+                Module1.free(_ecc);
+                Module1.free(_data);
+            }
             return retVal;
         }
 

@@ -10,22 +10,22 @@ namespace ECC
         {
             if (bit_correction == 1)
             {
-                Module1.dv = Module1.bch_1bit;
+                dv = Module1.bch_1bit;
             }
             else
                 if (bit_correction == 2)
             {
-                Module1.dv = Module1.bch_2bit;
+                dv = Module1.bch_2bit;
             }
             else
                     if (bit_correction == 3)
             {
-                Module1.dv = Module1.bch_3bit;
+                dv = Module1.bch_3bit;
             }
             else
                         if (bit_correction == 4)
             {
-                Module1.dv = Module1.bch_4bit;
+                dv = Module1.bch_4bit;
             }
             else
                 throw new Exception("Only 1 to 4 bit correction supported");
@@ -40,9 +40,9 @@ namespace ECC
 
         public unsafe CompareResult Decode(byte[] data, int len, byte[] ecc, int ecc_len)
         {
-            byte* _ecc, _data;
+            byte* _ecc = null, _data = null;
             CompareResult retVal = CompareResult.Unknown;
-            unsafe
+            try
             {
                 _ecc = (byte*)Module1.malloc((uint)ecc_len);
                 _data = (byte*)Module1.malloc((uint)len);
@@ -82,7 +82,9 @@ namespace ECC
                         retVal = CompareResult.Uncorractable;
                     }
                 }
-
+            }
+            finally
+            {
                 Module1.free(_ecc);
                 Module1.free(_data);
             }

@@ -135,16 +135,21 @@ namespace ECC
             Module1.memset(_ecc, 0, (uint)len2);
             ecc = new int[len2 / 2];
 
-            for (i = 0; i < len; i++)
-                _data[i] = (ushort)data[i];
+            try
+            {
+                for (i = 0; i < len; i++)
+                    _data[i] = (ushort)data[i];
 
-            encode_rs16(rs, _data, len, _ecc, 0);
+                encode_rs16(rs, _data, len, _ecc, 0);
 
-            for (i = 0; i < len2 / 2; ++i)
-                ecc[i] = (ushort)_ecc[i];
-
-            Module1.free(_ecc);
-            Module1.free(_data);
+                for (i = 0; i < len2 / 2; ++i)
+                    ecc[i] = (ushort)_ecc[i];
+            }
+            finally
+            {
+                Module1.free(_ecc);
+                Module1.free(_data);
+            }
 
             return ecc;
         }
@@ -173,16 +178,21 @@ namespace ECC
 
             IntPtr srcPointer, dstPointer;
 
-            dstPointer = new IntPtr(_data);
-            Marshal.Copy(data, 0, dstPointer, len);
+            try
+            {
+                dstPointer = new IntPtr(_data);
+                Marshal.Copy(data, 0, dstPointer, len);
 
-            encode_rs8(rs, _data, len, (ushort*)_ecc, 0);
+                encode_rs8(rs, _data, len, (ushort*)_ecc, 0);
 
-            srcPointer = new IntPtr(_ecc);
-            Marshal.Copy(srcPointer, ecc, 0, nBytes);
-
-            Module1.free(_ecc);
-            Module1.free(_data);
+                srcPointer = new IntPtr(_ecc);
+                Marshal.Copy(srcPointer, ecc, 0, nBytes);
+            }
+            finally
+            {
+                Module1.free(_ecc);
+                Module1.free(_data);
+            }
 
             return ecc;
         }
