@@ -3,7 +3,7 @@
 internal static unsafe partial class Module1
 {
     /* Loads the ecc_bytes ECC bytes into the ECC words, big-endian, zero-padded. */
-    internal static void gx(bch_control* bch, uint* words, byte* bytes)
+    internal static void load_ecc(bch_control* bch, uint* words, byte* bytes)
     {
         int nwords = (bch->m * bch->t + 31) / 32;
 
@@ -12,14 +12,14 @@ internal static unsafe partial class Module1
     }
 
     /* Stores the ECC words back into ecc_bytes bytes. */
-    internal static void gy(bch_control* bch, byte* bytes, uint* words)
+    internal static void store_ecc(bch_control* bch, byte* bytes, uint* words)
     {
         for (int i = 0; i < bch->ecc_bytes; ++i)
             bytes[i] = (byte)(words[i / 4] >> (24 - 8 * (i % 4)));
     }
 
     /* Feeds len bytes, one at a time, into the remainder held in words. */
-    internal static void gw(bch_control* bch, byte* data, uint len, uint* words)
+    internal static void encode_bch_bytes(bch_control* bch, byte* data, uint len, uint* words)
     {
         int nwords = (bch->m * bch->t + 31) / 32;
 

@@ -56,7 +56,7 @@ internal static unsafe partial class Module1
     }
 
     /* An exception_ptr holds a GC handle to the exception it carries, or nothing; this releases it. */
-    internal static void hw(std.exception_ptr* ptr)
+    internal static void destroy_exception_ptr(std.exception_ptr* ptr)
     {
         IntPtr* handle = (IntPtr*)ptr;
 

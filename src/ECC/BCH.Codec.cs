@@ -147,7 +147,7 @@ namespace ECC
             #region Syndromes of the remainder: the ECC of data XOR the received ECC
 
             encode_bch(bch, data, len, null);
-            Module1.gx(bch, bch->ecc_buf2, recv_ecc);
+            Module1.load_ecc(bch, bch->ecc_buf2, recv_ecc);
             Module1.memset(bch->syn, 0, (uint)(t2 * 4));
             for (i = 0; i < bch->ecc_bits; ++i)
             {

@@ -48,7 +48,7 @@ namespace ECC
             base3 = (uint*)((ulong)(base2) + (ulong)((uint)((words + 1) * 256 * 4)));
             if (ecc != null)
             {
-                Module1.gx(bch, bch->ecc_buf, ecc);
+                Module1.load_ecc(bch, bch->ecc_buf, ecc);
             }
             else
             {
@@ -67,7 +67,7 @@ namespace ECC
                     l2 = 4 - pad;
                 }
                 l = l2;
-                Module1.gw(bch, data, l, bch->ecc_buf);
+                Module1.encode_bch_bytes(bch, data, l, bch->ecc_buf);
                 data = (byte*)((ulong)(data) + (ulong)(l));
                 len = len - l;
             }
@@ -102,11 +102,11 @@ namespace ECC
             Module1.memcpy(bch->ecc_buf, _ecc, (uint)((words + 1) * 4));
             if (len != 0U)
             {
-                Module1.gw(bch, data, len, bch->ecc_buf);
+                Module1.encode_bch_bytes(bch, data, len, bch->ecc_buf);
             }
             if (ecc != null)
             {
-                Module1.gy(bch, ecc, bch->ecc_buf);
+                Module1.store_ecc(bch, ecc, bch->ecc_buf);
             }
             Module1.free(_ecc);
         }

@@ -10,7 +10,7 @@ namespace std
         [SpecialName]
         public unsafe static void Destroy(exception_ptr* A_0)
         {
-            Module1.hw(A_0);
+            Module1.destroy_exception_ptr(A_0);
         }
     }
 }
