@@ -45,16 +45,16 @@ namespace CrtImplementationDetails
 
             formattedString = null;
 
-            nestedExceptionString = ((InnerException != null) ? InnerException.ToString() : string.Empty);
-            innerExceptionString = ((NestedException != null) ? NestedException.ToString() : string.Empty);
+            innerExceptionString = ((InnerException != null) ? InnerException.ToString() : string.Empty);
+            nestedExceptionString = ((NestedException != null) ? NestedException.ToString() : string.Empty);
 
             args = new object[4];
             Type exception_type = GetType();
             args[0] = exception_type;
 
             args[1] = ((Message != null) ? Message : string.Empty);
-            args[2] = ((nestedExceptionString != null) ? nestedExceptionString : string.Empty);
-            args[3] = ((innerExceptionString != null) ? innerExceptionString : string.Empty);
+            args[2] = ((innerExceptionString != null) ? innerExceptionString : string.Empty);
+            args[3] = ((nestedExceptionString != null) ? nestedExceptionString : string.Empty);
 
             formattedString = string.Format(formatString, args);
 
