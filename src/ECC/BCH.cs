@@ -186,8 +186,8 @@ namespace ECC
                 if (ecc == null || ecc_len < bch->ecc_bytes || ecc_len > ecc.Length)
                     throw new ArgumentOutOfRangeException("ecc_len");
 
-                uint* _syndrom = (uint*)Module1.malloc((uint)(bch->t * 4));
-                Module1.memset(_syndrom, 0, (uint)(bch->t * 4));
+                uint* _errloc = (uint*)Module1.malloc((uint)(bch->t * 4));
+                Module1.memset(_errloc, 0, (uint)(bch->t * 4));
 
                 _ecc = (byte*)Module1.malloc((uint)ecc_len);
                 _data = (byte*)Module1.malloc((uint)len);
@@ -204,7 +204,7 @@ namespace ECC
 
                 #region Do the actual decoding magic
 
-                nBytes = decode_bch(bch, _data, (uint)len, _ecc, null, null, _syndrom);
+                nBytes = decode_bch(bch, _data, (uint)len, _ecc, null, null, _errloc);
 
                 if (nBytes > 0)
                 {
@@ -215,8 +215,8 @@ namespace ECC
                         byte bitMask;
 
                         /* Calculate BYTE and BIT OFFSETS */
-                        bitOffset = (int)(_syndrom[i] / 8);
-                        bitPos = (int)(_syndrom[i] % 8);
+                        bitOffset = (int)(_errloc[i] / 8);
+                        bitPos = (int)(_errloc[i] % 8);
 
                         /* Calculate the bit mask */
                         bitMask = (byte)(1 << bitPos);
@@ -262,7 +262,7 @@ namespace ECC
 
                 #endregion
 
-                Module1.free(_syndrom);
+                Module1.free(_errloc);
                 Module1.free(_ecc);
                 Module1.free(_data);
 

@@ -219,10 +219,10 @@ namespace ECC
                 if (ecc == null || ecc_len < rs->nroots || ecc_len > ecc.Length)
                     throw new ArgumentOutOfRangeException("ecc_len");
 
-                int* _syndrom = (int*)Module1.malloc((uint)(rs->nroots * 4));
+                int* _errloc = (int*)Module1.malloc((uint)(rs->nroots * 4));
                 ushort* _corrected;
 
-                Module1.memset(_syndrom, 0, (uint)(rs->nroots * 4));
+                Module1.memset(_errloc, 0, (uint)(rs->nroots * 4));
 
                 ushort* _ecc;
                 ushort* _data;
@@ -240,17 +240,17 @@ namespace ECC
 
                 #region Do the actual decoding magic
 
-                nBytes = decode_rs16(rs, _data, _ecc, len, null, 0, _syndrom, 0, _corrected);
+                nBytes = decode_rs16(rs, _data, _ecc, len, null, 0, _errloc, 0, _corrected);
 
                 if (nBytes > 0)
                 {
                     for (i = 0; i < nBytes; ++i)
                     {
-                        int syndrom_i = _syndrom[i];
+                        int errloc_i = _errloc[i];
 
-                        if (syndrom_i >= 0 && syndrom_i < len)
+                        if (errloc_i >= 0 && errloc_i < len)
                         {
-                            _data[syndrom_i] ^= _corrected[i];
+                            _data[errloc_i] ^= _corrected[i];
 
                             if (retVal == CompareResult.EccError || retVal == CompareResult.BothErrors)
                             {
@@ -288,7 +288,7 @@ namespace ECC
 
                 #endregion
 
-                Module1.free(_syndrom);
+                Module1.free(_errloc);
                 Module1.free(_corrected);
                 Module1.free(_ecc);
                 Module1.free(_data);
@@ -319,10 +319,10 @@ namespace ECC
                 if (ecc == null || ecc_len < rs->nroots * 2 || ecc_len > ecc.Length)
                     throw new ArgumentOutOfRangeException("ecc_len");
 
-                int* _syndrom = (int*)Module1.malloc((uint)(rs->nroots * 4));
+                int* _errloc = (int*)Module1.malloc((uint)(rs->nroots * 4));
                 ushort* _corrected;
 
-                Module1.memset(_syndrom, 0, (uint)(rs->nroots * 4));
+                Module1.memset(_errloc, 0, (uint)(rs->nroots * 4));
 
                 ushort* _ecc;
                 byte* _data;
@@ -344,17 +344,17 @@ namespace ECC
 
                 #region Do the actual decoding magic
 
-                nBytes = decode_rs8(rs, _data, _ecc, len, null, 0, _syndrom, 0, _corrected);
+                nBytes = decode_rs8(rs, _data, _ecc, len, null, 0, _errloc, 0, _corrected);
 
                 if (nBytes > 0)
                 {
                     for (i = 0; i < nBytes; ++i)
                     {
-                        int syndrom_i = _syndrom[i];
+                        int errloc_i = _errloc[i];
 
-                        if (syndrom_i >= 0 && syndrom_i < len)
+                        if (errloc_i >= 0 && errloc_i < len)
                         {
-                            _data[syndrom_i] ^= (byte)_corrected[i];
+                            _data[errloc_i] ^= (byte)_corrected[i];
 
                             if (retVal == CompareResult.EccError || retVal == CompareResult.BothErrors)
                             {
@@ -392,7 +392,7 @@ namespace ECC
 
                 #endregion
 
-                Module1.free(_syndrom);
+                Module1.free(_errloc);
                 Module1.free(_corrected);
                 Module1.free(_ecc);
                 Module1.free(_data);
