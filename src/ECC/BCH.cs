@@ -43,9 +43,9 @@ namespace ECC
             uint* tab0, tab1, tab2, tab3;
             uint* base1, base2, base3;
             uint* mod8_tab = bch->mod8_tab;
-            base1 = (uint*)((ulong)(mod8_tab) + (ulong)((uint)((words + 1) * 256 * 4)));
-            base2 = (uint*)((ulong)(base1) + (ulong)((uint)((words + 1) * 256 * 4)));
-            base3 = (uint*)((ulong)(base2) + (ulong)((uint)((words + 1) * 256 * 4)));
+            base1 = mod8_tab + (words + 1) * 256;
+            base2 = base1 + (words + 1) * 256;
+            base3 = base2 + (words + 1) * 256;
             if (ecc != null)
             {
                 Module1.load_ecc(bch, bch->ecc_buf, ecc);
@@ -54,7 +54,7 @@ namespace ECC
             {
                 Module1.memset(bch->ecc_buf, 0, (uint)((words + 1) * 4));
             }
-            pad = (uint)(int)(uint)((ulong)(data) & 3UL);
+            pad = (uint)((ulong)data & 3UL);
             if (pad != 0U)
             {
                 uint l2;
@@ -68,12 +68,12 @@ namespace ECC
                 }
                 l = l2;
                 Module1.encode_bch_bytes(bch, data, l, bch->ecc_buf);
-                data = (byte*)((ulong)(data) + (ulong)(l));
+                data = data + l;
                 len = len - l;
             }
             p = (uint*)data;
             l = len / 4;
-            data = (byte*)((ulong)(data) + (ulong)((uint)(l * 4)));
+            data = data + l * 4;
             len = len - l * 4;
             if (_ecc != null)
             {
@@ -85,13 +85,13 @@ namespace ECC
                 {
                     int ecc_value = (int)_ecc[0];
                     int p_value = (int)p[0];
-                    p = (uint*)((ulong)p + 4UL);
+                    p = p + 1;
                     m = Module1.cpu_to_be32((uint)p_value);
                     m0 = (uint)ecc_value ^ m;
-                    tab0 = (uint*)((ulong)(mod8_tab) + (ulong)(((uint)(((ulong)((uint)(words + 1) * (m0 & 0xFF)) << 2)))));
-                    tab1 = (uint*)((ulong)(base1) + (ulong)(((uint)(((ulong)((uint)(words + 1) * ((m0 >> 8) & 0xFF)) << 2)))));
-                    tab2 = (uint*)((ulong)(base2) + (ulong)(((uint)(((ulong)((uint)(words + 1) * ((m0 >> 16) & 0xFF)) << 2)))));
-                    tab3 = (uint*)((ulong)(base3) + (ulong)(((uint)(((ulong)((uint)(words + 1) * ((m0 >> 24) & 0xFF)) << 2)))));
+                    tab0 = mod8_tab + (words + 1) * (m0 & 0xFF);
+                    tab1 = base1 + (words + 1) * ((m0 >> 8) & 0xFF);
+                    tab2 = base2 + (words + 1) * ((m0 >> 16) & 0xFF);
+                    tab3 = base3 + (words + 1) * ((m0 >> 24) & 0xFF);
                     for (j = 0U; j < words; ++j)
                         _ecc[j] = _ecc[j + 1] ^ tab0[j] ^ tab1[j] ^ tab2[j] ^ tab3[j];
                     _ecc[words] = tab0[words] ^ tab1[words] ^ tab2[words] ^ tab3[words];
