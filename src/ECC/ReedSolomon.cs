@@ -65,7 +65,7 @@ namespace ECC
                 if (bb != nn)
                     for (j = 1; j < nroots; j++)
                         par[j] ^= alpha_to[Module1.rs_modnn(rs, bb + genpoly[nroots - j])];
-                Module1.memmove(par, (ushort*)((byte*)par + (ushort)(1 * 2)), (uint)((nroots - 1) * 2));
+                Module1.memmove(par, par + 1, (uint)((nroots - 1) * 2));
                 par[nroots - 1] = bb != nn ? (ushort)alpha_to[Module1.rs_modnn(rs, bb + genpoly[0])] : (ushort)0;
             }
             return 0;
@@ -103,7 +103,7 @@ namespace ECC
                 if (bb != nn)
                     for (j = 1; j < nroots; j++)
                         par[j] ^= alpha_to[Module1.rs_modnn(rs, bb + genpoly[nroots - j])];
-                Module1.memmove(par, (ushort*)((byte*)par + (ushort)(1 * 2)), (uint)((nroots - 1) * 2));
+                Module1.memmove(par, par + 1, (uint)((nroots - 1) * 2));
                 par[nroots - 1] = bb != nn ? (ushort)alpha_to[Module1.rs_modnn(rs, bb + genpoly[0])] : (ushort)0;
             }
             return 0;
