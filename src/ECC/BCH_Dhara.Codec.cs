@@ -8,7 +8,7 @@ namespace ECC
     {
         #region Private fields
 
-        private bch_def dv;
+        private bch_def code;
 
         #endregion
 
@@ -18,7 +18,6 @@ namespace ECC
            generator, stored most significant bit first, zero-padded at the end. */
         private unsafe void encode(byte* data, uint len, byte* ecc)
         {
-            bch_def code = dv;
             ulong mask = (1UL << code.degree) - 1UL;
             ulong rem = 0UL;
 
@@ -43,7 +42,7 @@ namespace ECC
             int retVal = 0;
 
             encode(data, len, calc);
-            for (int i = 0; i < dv.ecc_bytes; ++i)
+            for (int i = 0; i < code.ecc_bytes; ++i)
                 retVal |= calc[i] ^ ecc[i];
             return retVal;
         }
@@ -53,11 +52,11 @@ namespace ECC
         private unsafe void repair(byte* data, uint len, byte* ecc)
         {
             byte[] _data = new byte[len];
-            byte[] _ecc = new byte[dv.ecc_bytes];
+            byte[] _ecc = new byte[code.ecc_bytes];
 
             Marshal.Copy(new IntPtr(data), _data, 0, (int)len);
             Marshal.Copy(new IntPtr(ecc), _ecc, 0, _ecc.Length);
-            using (BCH bch = new BCH(13, dv.degree / 13, 0x201bU))
+            using (BCH bch = new BCH(13, code.degree / 13, 0x201bU))
             {
                 bch.Decode(_data, _ecc);
             }
@@ -71,7 +70,7 @@ namespace ECC
 
         public unsafe byte[] Encode(byte[] data, int len)
         {
-            byte[] retVal = new byte[dv.ecc_bytes];
+            byte[] retVal = new byte[code.ecc_bytes];
             byte* _data = (byte*)Module1.malloc((uint)len);
             byte* _ecc = (byte*)Module1.malloc((uint)retVal.Length);
 

@@ -10,22 +10,22 @@ namespace ECC
         {
             if (bit_correction == 1)
             {
-                dv = Module1.bch_1bit;
+                code = Module1.bch_1bit;
             }
             else
                 if (bit_correction == 2)
             {
-                dv = Module1.bch_2bit;
+                code = Module1.bch_2bit;
             }
             else
                     if (bit_correction == 3)
             {
-                dv = Module1.bch_3bit;
+                code = Module1.bch_3bit;
             }
             else
                         if (bit_correction == 4)
             {
-                dv = Module1.bch_4bit;
+                code = Module1.bch_4bit;
             }
             else
                 throw new Exception("Only 1 to 4 bit correction supported");
