@@ -143,7 +143,7 @@ namespace ECC
                 encode_rs16(rs, _data, len, _ecc, 0);
 
                 for (i = 0; i < len2 / 2; ++i)
-                    ecc[i] = (ushort)_ecc[i];
+                    ecc[i] = _ecc[i];
             }
             finally
             {
@@ -278,7 +278,7 @@ namespace ECC
                         data[i] = _data[i];
 
                     for (i = 0; i < ecc_len; ++i)
-                        ecc[i] = (ushort)_ecc[i];
+                        ecc[i] = _ecc[i];
                 }
                 else
                     if (nBytes == 0)
